@@ -1,0 +1,8 @@
+namespace Torveto.Services.Meeting;
+
+public enum RecordingState
+{
+    Idle,
+    Recording,
+    Stopping
+}

@@ -1,0 +1,9 @@
+namespace Torveto.Services.MultiUser;
+
+public enum CodeStatus
+{
+    Valid,
+    Invalid,
+    Expired,
+    TooManyAttempts
+}

@@ -1,0 +1,8 @@
+namespace Torveto.Services.MultiUser;
+
+public enum CreateResult
+{
+    Ok,
+    UsernameTaken,
+    EmailTaken
+}
