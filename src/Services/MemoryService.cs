@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Torveto.Models;
+using ChatMessage = Torveto.Services.AiService.ChatMessage;
 
 namespace Torveto.Services;
 

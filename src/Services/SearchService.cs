@@ -4,6 +4,7 @@ using Microsoft.Data.Sqlite;
 using Torveto.Data;
 using Torveto.Models;
 using System.Text.RegularExpressions;
+using ChatMessage = Torveto.Services.AiService.ChatMessage;
 
 namespace Torveto.Services;
 

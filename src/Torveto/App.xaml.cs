@@ -44,7 +44,7 @@ public partial class App : Application
         if (service is null)
             return;
         service.Complete(itemId);
-        var groups = service.Collect(forPopup: false);
+        var groups = service.Collect(includeAll: false);
         if (groups.Count == 0)
             ReminderWindow.CloseCurrent();
         else

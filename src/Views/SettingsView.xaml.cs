@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Torveto.Data;
 using Torveto.Services;
-using Torveto.Services.AI;
 using Torveto.Services.Island;
 using Torveto.Services.MultiUser;
 using Torveto.Services.Reminder;
@@ -180,7 +179,7 @@ public partial class SettingsView : UserControl
             MessageBox.Show("提醒未初始化。", "拾遗", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        var groups = App.Reminder.Collect(force: false);
+        var groups = App.Reminder.Collect(includeAll: false);
         if (groups.Count == 0)
         {
             MessageBox.Show("现在没有待办可提醒。\n（在对话里说要做什么、或直接记一条带待办的记忆，就会出现在这里）",

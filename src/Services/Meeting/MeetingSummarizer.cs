@@ -1,3 +1,5 @@
+using ChatMessage = Torveto.Services.AiService.ChatMessage;
+
 namespace Torveto.Services.Meeting;
 
 public class MeetingSummarizer(AiService ai) : IMeetingSummarizer

@@ -519,8 +519,8 @@ public sealed class LocalApi
         }
 
         var sf = new SearchFilters(
-            Since: Instant("from"),
-            Until: Instant("to"),
+            From: Instant("from"),
+            To: Instant("to"),
             ContentType: Str("content_type"),
             SourceType: Str("source_type"),
             Tag: Str("tag"),

@@ -174,7 +174,7 @@ VALUES($id,$title,$content,$summary,$tags,$people,$event_date,$todo,
         return r.Read() ? Read(r) : null;
     }
 
-    public (List<Item> Items, int Total) List(string? query, string? tag, int limit, int offset)
+    public (List<Item> Items, int Total) List(string? query = null, string? tag = null, int limit = 100, int offset = 0)
     {
         using var conn = Db.Open();
 

@@ -51,7 +51,7 @@ public partial class PaletteWindow
 
         try
         {
-            var result = await Task.Run(() => App.Search.AskAsync(q, topK: 5, ct: ct), ct);
+            var result = await Task.Run(() => App.Search.AskAsync(q, limit: 5, ct: ct), ct);
             ct.ThrowIfCancellationRequested();
 
             Results.Children.Clear();

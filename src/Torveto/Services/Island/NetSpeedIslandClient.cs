@@ -68,4 +68,11 @@ public sealed record IslandActivity(
     int? Progress = null,
     int TtlMs = 6000,
     int Priority = 0
-);
+)
+{
+    /// <summary>POST 的载荷：活动的全部字段。</summary>
+    public object ToPayload() => new { id = Id, title = Title, subtitle = Subtitle, kind = Kind, color = Color, progress = Progress, ttlMs = TtlMs, priority = Priority };
+
+    /// <summary>PATCH 的载荷：除 id 以外的字段。</summary>
+    public object ToPatchPayload() => new { title = Title, subtitle = Subtitle, kind = Kind, color = Color, progress = Progress, ttlMs = TtlMs, priority = Priority };
+}

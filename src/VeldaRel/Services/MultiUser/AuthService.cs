@@ -171,7 +171,7 @@ public static class AuthService
     /// WebView OAuth/邮箱登录成功后，把服务端账号同步到本机并持久化会话。
     /// </summary>
     public static void AcceptCloudSession(string token, string userId, string username,
-                                          string? email, DateTime? expiresAt)
+                                          string? email, DateTime? expiresAt = null)
     {
         if (string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(userId)) return;
         lock (Gate)

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Torveto.Data;
 using Torveto.Models;
+using ChatMessage = Torveto.Services.AiService.ChatMessage;
 
 namespace Torveto.Services.Reminder;
 
