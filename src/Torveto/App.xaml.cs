@@ -95,6 +95,7 @@ public partial class App : Application
             Island = new IslandService(Config);
             Memory = new MemoryService(DataDir, Config);
             Memory.Repo.ScopeUserId = AuthService.CurrentUserId;
+            Memory.Sync.ScopeUserId = AuthService.CurrentUserId;
             AuthService.SessionChanged += () =>
             {
                 string? uid = AuthService.CurrentUserId;

@@ -178,18 +178,27 @@ public sealed class RotatingStreamingSpeechToText : IStreamingSpeechToText, IAsy
 
    public async Task StopAsync(CancellationToken cancellationToken = default)
    {
+      // 先收尾当前连接（发 finish-task、等最后一句），再取消轮转：
+      // 内层连接的 token 链在 _cts 上，先取消会直接断开，最后一句和排队的音频就丢了。
+      await StopInnerAsync();
       _cts?.Cancel();
       if (_loop is not null)
       {
          try { await _loop; } catch { }
          _loop = null;
       }
+      // 停止时恰好在轮转中新起的连接也要收掉。
+      await StopInnerAsync();
+   }
 
+   private async Task StopInnerAsync()
+   {
       IStreamingSpeechToText? inner;
       lock (_gate)
       {
          inner = _inner;
          _inner = null;
+         _rotating = true; // 不再轮转出新连接
          _pending.Clear();
       }
 

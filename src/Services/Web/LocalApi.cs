@@ -143,6 +143,10 @@ public sealed class LocalApi
             return ReminderDone(request);
         if (path == "/api/reminders/snooze" && method == "POST")
             return ReminderSnooze(request);
+        if (path == "/api/reminders/tick" && method == "POST")
+            return await ReminderTickAsync();
+        if (path == "/api/reminders/fire" && method == "POST")
+            return ReminderFire();
         if (path == "/api/ai/ping" && method == "GET")
             return await AiPingAsync();
         if (path == "/api/relations/meta" && method == "GET")
@@ -909,6 +913,7 @@ public sealed class LocalApi
             .Take(20).ToList();
 
         int chatCount = 0;
+        _sync.ScopeUserId = AuthService.CurrentUserId;
         try { chatCount = _sync.CountChat(); } catch { /* ignore */ }
 
         if (candidates.Count == 0 && chatCount < 50)
@@ -964,6 +969,7 @@ public sealed class LocalApi
             }
 
             int trimmed = 0;
+            _sync.ScopeUserId = AuthService.CurrentUserId;
             try { trimmed = _sync.TrimChat(keepDays, 100); } catch (Exception ex) { App.LogInfo("聊天清理失败: " + ex.Message); }
 
             _lastTidyUtc = now;

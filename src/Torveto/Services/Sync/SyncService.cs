@@ -42,7 +42,19 @@ namespace Torveto.Services.Sync
         private CancellationTokenSource? _loopCts;
 
         /// <summary>定时同步间隔（分钟）。默认 5 分钟，客户端可配。</summary>
-        public int IntervalMinutes { get; set; } = 5;
+        public int IntervalMinutes
+        {
+            get => _intervalMinutes;
+            set
+            {
+                _intervalMinutes = value;
+                // 循环已在跑：新间隔立刻生效，下次按新间隔等。
+                try { if (_timer is { } timer) timer.Period = TimeSpan.FromMinutes(Math.Max(1, value)); }
+                catch (ObjectDisposedException) { }
+            }
+        }
+        private int _intervalMinutes = 5;
+        private PeriodicTimer? _timer;
 
         public SyncService(MemoryService memory) : this(memory, null)
         {
@@ -95,6 +107,7 @@ namespace Torveto.Services.Sync
             _ = Task.Run(async () =>
             {
                 using var timer = new PeriodicTimer(period);
+                _timer = timer;
                 try
                 {
                     while (await timer.WaitForNextTickAsync(ct))
