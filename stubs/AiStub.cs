@@ -52,7 +52,8 @@ public static class AiStub
         });
     }
 
-    private static string Bearer(HttpContext ctx)
+    /// <summary>Authorization 头里的 Bearer 值，没有时为空串。</summary>
+    internal static string Bearer(HttpContext ctx)
     {
         string auth = ctx.Request.Headers.Authorization.ToString();
         return auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : string.Empty;

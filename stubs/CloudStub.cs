@@ -262,11 +262,7 @@ public sealed class CloudStub
 
     private static IResult Fail(int status, string message) => Results.Json(new { ok = false, message }, statusCode: status);
 
-    private static string Token(HttpContext ctx)
-    {
-        string auth = ctx.Request.Headers.Authorization.ToString();
-        return auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : string.Empty;
-    }
+    private static string Token(HttpContext ctx) => AiStub.Bearer(ctx);
 
     private static async Task<JsonNode?> Body(HttpContext ctx)
     {
