@@ -43,7 +43,7 @@ public sealed class AppConfig
 
     // -------- 提醒、整理、主动聊天 --------
     public bool ReminderEnabled { get; set; } = true;
-    public int ReminderIntervalMinutes { get; set; } = 60;
+    public int ReminderIntervalMinutes { get; set; } = 30;
     public bool AutoTidy { get; set; } = true;
     public bool ProactiveChat { get; set; } = true;
 
