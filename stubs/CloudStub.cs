@@ -141,8 +141,8 @@ public sealed class CloudStub
             }
             return Results.Content("<p>已登录，可以回到拾遗了。</p>", "text/html; charset=utf-8");
         });
-        app.MapPost("/api/auth/native/poll", async (HttpContext ctx) => NativeState(Str(await Body(ctx), "flow_id")));
-        app.MapPost("/api/auth/native/register", async (HttpContext ctx) => NativeState(Str(await Body(ctx), "flow_id")));
+        app.MapPost("/api/auth/native/poll", async Task<IResult> (HttpContext ctx) => NativeState(Str(await Body(ctx), "flow_id")));
+        app.MapPost("/api/auth/native/register", async Task<IResult> (HttpContext ctx) => NativeState(Str(await Body(ctx), "flow_id")));
 
         app.MapPost("/api/sync", async (HttpContext ctx) =>
         {
