@@ -89,10 +89,10 @@ public sealed class CloudStub
             lock (_gate)
             {
                 var token = Token(ctx);
-                if (!_sessions.TryGetValue(token, out var s) || s.ExpiresUtc <= DateTime.UtcNow || !_users.TryGetValue(s.UserId, out var user))
-                    return Fail(401, "登录已失效");
-                _sessions[token] = s with { ExpiresUtc = DateTime.UtcNow + SessionLife }; // 每次使用自动续期
-                return Ok(new { id = user.Id, username = user.Username, email = user.Email, expires_at = _sessions[token].ExpiresUtc.ToString("o") });
+                var user = UserFor(token);
+                if (user is null) return Fail(401, "登录已失效");
+                _sessions[token] = _sessions[token] with { ExpiresUtc = DateTime.UtcNow + SessionLife }; // 每次使用自动续期
+                return Ok(AccountFields(user, token));
             }
         });
 
@@ -217,8 +217,10 @@ public sealed class CloudStub
             if (!_nativeFlows.TryGetValue(flow, out var token)) return Fail(404, "登录请求不存在");
             if (token is null) return Ok(new { status = "pending" });
             _nativeFlows.Remove(flow);
-            var user = UserFor(token)!;
-            return Ok(new { status = "complete", token, id = user.Id, username = user.Username, email = user.Email, expires_at = _sessions[token].ExpiresUtc.ToString("o") });
+            var fields = AccountFields(UserFor(token)!, token);
+            fields["status"] = "complete";
+            fields["token"] = token;
+            return Ok(fields);
         }
     }
 
@@ -250,8 +252,19 @@ public sealed class CloudStub
     private IResult SessionResult(User user)
     {
         string token = NewSession(user);
-        return Ok(new { id = user.Id, username = user.Username, email = user.Email, token, expires_at = _sessions[token].ExpiresUtc.ToString("o") });
+        var fields = AccountFields(user, token);
+        fields["token"] = token;
+        return Ok(fields);
     }
+
+    /// <summary>AuthService 读的账号字段和这个会话的有效期。</summary>
+    private JsonObject AccountFields(User user, string token) => new()
+    {
+        ["id"] = user.Id,
+        ["username"] = user.Username,
+        ["email"] = user.Email,
+        ["expires_at"] = _sessions[token].ExpiresUtc.ToString("o"),
+    };
 
     private static IResult Ok(object extra)
     {
