@@ -14,7 +14,7 @@ function toast(text) {
   toast.timer = setTimeout(() => { t.hidden = true; }, 3500);
 }
 
-// 请求本机接口。写请求一律带 application/json（ingest 用表单）；出错时抛出接口给的那句话。
+// 请求本机接口。写请求一律带 application/json（ingest 用表单）；非 2xx 才算出错，抛出接口给的那句话。
 async function api(path, method = 'GET', body) {
   const opts = { method, credentials: 'same-origin', headers: {} };
   if (body instanceof FormData) opts.body = body;
@@ -24,7 +24,7 @@ async function api(path, method = 'GET', body) {
   }
   const resp = await fetch(path, opts);
   const data = await resp.json().catch(() => ({}));
-  if (!resp.ok || data.ok === false) {
+  if (!resp.ok) {
     const message = data.error || data.message || ('请求失败 ' + resp.status);
     if (resp.status === 401 && message === '未登录') showLogin();
     const err = new Error(message);
@@ -295,6 +295,11 @@ async function showDetail(id) {
 
 function renderAnswer(box, r) {
   box.innerHTML = `<div class="card"><pre>${esc(r.answer)}</pre>${r.confident === false ? '<p class="muted">（不太确定）</p>' : ''}</div>`;
+  renderSources(box, r);
+}
+
+// 回答下面的引用和出处（问答和聊天共用）。
+function renderSources(box, r) {
   if (r.references?.length) box.insertAdjacentHTML('beforeend', '<p class="muted">引用：' + r.references.map(x => esc(x.title)).join('；') + '</p>');
   const list = document.createElement('div');
   list.className = 'list';
@@ -336,6 +341,9 @@ $('#chat-form').addEventListener('submit', guard(async e => {
     .map(m => ({ role: m.classList.contains('user') ? 'user' : 'assistant', content: m.textContent }));
   const r = await api('/api/chat', 'POST', { messages });
   addChat('assistant', r.answer);
+  const sources = document.createElement('div');
+  renderSources(sources, r);
+  $('#chat-log').append(sources);
 }));
 
 $('#chat-clear').addEventListener('click', guard(async () => {
@@ -354,6 +362,8 @@ async function loadDigest() {
       <button type="button" data-todo="${esc(t.id)}" data-action="done">做完了</button><button type="button" data-todo="${esc(t.id)}" data-action="keep">明天再说</button>
       <select data-rate="${esc(t.id)}"><option value="">做得怎么样</option><option>做成了</option><option>一般</option><option>没做成</option></select></div>`).join('') || '<p class="muted">没有</p>'}
     <h3>做成了的</h3>${d.done.map(x => `<div>✓ ${esc(x.text)} <span class="muted">${new Date(x.done_at).toLocaleDateString()}${x.how ? ' · ' + esc(x.how) : ''}</span></div>`).join('') || '<p class="muted">没有</p>'}
+    <h3>以前的周报</h3>${d.past.map(p => `<div class="row"><button type="button" data-past="${esc(p.id)}">${esc(p.title)}</button><span class="muted">${new Date(p.created_at).toLocaleDateString()}</span></div>`).join('') || '<p class="muted">没有</p>'}
+    <pre id="past-report" hidden></pre>
     <h3>本周记下的</h3>`;
   const list = document.createElement('div');
   list.className = 'list';
@@ -368,6 +378,11 @@ async function loadDigest() {
     await api('/api/review/todo', 'POST', { id: s.dataset.rate, action: 'rate', rating: s.value });
     await loadDigest();
   })));
+  box.querySelectorAll('[data-past]').forEach(b => b.addEventListener('click', () => {
+    const pre = $('#past-report', box);
+    pre.textContent = d.past.find(p => p.id === b.dataset.past).content;
+    pre.hidden = false;
+  }));
   renderReminders(rem);
 }
 
@@ -398,7 +413,7 @@ $('#report-btn').addEventListener('click', guard(async () => {
 
 // -------- 录音（宿主 RecordingHost 推 record-state） --------
 
-let recordState = {};
+let recordState = { status: '点下面的按钮开始录音。' }; // 宿主推来 record-state 之前的空闲状态
 $('#record-start').addEventListener('click', () => post({ type: 'record-start' }));
 $('#record-stop').addEventListener('click', () => post({ type: 'record-stop' }));
 if (host) host.addEventListener('message', e => {
@@ -413,6 +428,7 @@ function renderRecord() {
   $('#record-start').disabled = !!(s.recording || s.busy);
   $('#record-stop').disabled = !s.recording;
 }
+renderRecord();
 
 setInterval(() => {
   const s = recordState;
@@ -430,8 +446,9 @@ async function loadSettings() {
   const f = $('#settings-form');
   settingFlags.forEach(k => { f[k].checked = !!s[k]; });
   f.sync_interval_minutes.value = s.sync_interval_minutes;
-  f.ai_proxy_base_url.value = s.ai_proxy_base_url || '';
-  f.island_path.value = s.island_executable || '';
+  // 这两项是推算出来的，记下原值，保存时只在用户改过才提交
+  f.ai_proxy_base_url.value = f.ai_proxy_base_url.defaultValue = s.ai_proxy_base_url || '';
+  f.island_path.value = f.island_path.defaultValue = s.island_executable || '';
   showSync(sync);
   showIsland(island);
 }
@@ -449,7 +466,8 @@ function showIsland(s) {
 $('#settings-form').addEventListener('submit', guard(async e => {
   e.preventDefault();
   const f = e.target;
-  const body = { sync_interval_minutes: Number(f.sync_interval_minutes.value), ai_proxy_base_url: f.ai_proxy_base_url.value, island_path: f.island_path.value };
+  const body = { sync_interval_minutes: Number(f.sync_interval_minutes.value) };
+  for (const k of ['ai_proxy_base_url', 'island_path']) if (f[k].value !== f[k].defaultValue) body[k] = f[k].value;
   settingFlags.forEach(k => { body[k] = f[k].checked; });
   await api('/api/settings', 'POST', body);
   toast('设置已保存');
@@ -472,11 +490,12 @@ $('#export-btn').addEventListener('click', guard(async () => {
   post({ type: 'export-file', name: `torveto-export-${new Date().toISOString().slice(0, 10)}.json`, content: JSON.stringify(data, null, 2), mime: 'application/json' });
 }));
 $('#data-dir-btn').addEventListener('click', () => post({ type: 'open-data-dir' }));
-$('#logout-btn').addEventListener('click', guard(async () => { await api('/api/auth/logout', 'POST'); showLogin(); }));
+// 退出或注销后重新载入页面，清掉上一个账号留在页面里的内容（本机 Cookie 仍有效）
+$('#logout-btn').addEventListener('click', guard(async () => { await api('/api/auth/logout', 'POST'); location.reload(); }));
 $('#delete-account').addEventListener('click', guard(async () => {
   if (!confirm('注销账号会删掉云端账号和本机记忆，确定吗？')) return;
   await api('/api/auth/delete', 'POST', { password: $('#delete-password').value });
-  showLogin();
+  location.reload();
 }));
 
 // 外链交给宿主用系统浏览器打开。
