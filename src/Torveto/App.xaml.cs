@@ -44,7 +44,7 @@ public partial class App : Application
         if (service is null)
             return;
         service.Complete(itemId);
-        var groups = service.Collect(includeAll: false);
+        var groups = service.Collect(includeAll: true);
         if (groups.Count == 0)
             ReminderWindow.CloseCurrent();
         else

@@ -70,10 +70,14 @@ public class DataTests
         var (projects, events) = relations.ListMeta();
         Assert.Equal(new RelationRepository.MetaItem("新版本", 1), projects.Single());
         Assert.Empty(events);
+        Assert.Equal(2, repo.ListByRelation("新版本", null, 10, 0).Total);
 
         Assert.True(relations.Delete(rel.RelationId));
         Assert.Empty(relations.ListFor(a.Id));
         Assert.Empty(relations.ListMeta().Projects);
+        // 移除了的关联不再把记录归进项目
+        Assert.Equal(0, repo.ListByRelation("新版本", null, 10, 0).Total);
+        Assert.Empty(repo.SearchStructured(new SearchFilters(ProjectId: "新版本")));
     }
 
     [Fact]

@@ -35,7 +35,7 @@ public class WebServerTests
     }
 
     [Fact]
-    public async Task Large_post_body_arrives_byte_for_byte()
+    public async Task Large_post_body_arrives_byte_for_byte_and_oversized_body_gets_413()
     {
         var payload = new byte[13 * 1024 * 1024];
         new Random(7).NextBytes(payload);
@@ -49,6 +49,14 @@ public class WebServerTests
             content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=xyz");
             var resp = await client.PostAsync("api/ingest", content);
             Assert.Equal(HttpStatusCode.NoContent, resp.StatusCode);
+
+            // 超过上限：先答 413 再关连接
+            using var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", new Uri(server.Origin).Port);
+            var stream = tcp.GetStream();
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("POST /api/ingest HTTP/1.1\r\nHost: x\r\nContent-Length: 17000000\r\n\r\n"));
+            var reply = await new StreamReader(stream).ReadToEndAsync();
+            Assert.StartsWith("HTTP/1.1 413", reply);
+            Assert.EndsWith("{\"error\":\"请求体太大\"}", reply);
         }
         Assert.Equal("multipart/form-data; boundary=xyz", contentType);
         Assert.True(payload.AsSpan().SequenceEqual(received));

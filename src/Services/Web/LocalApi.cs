@@ -2021,7 +2021,7 @@ public sealed class LocalApi
 
             // 分隔符前紧跟的 CRLF 不属于正文
             int partEnd = next;
-            while (partEnd > after && (body[partEnd - 1] == 10 || body[partEnd - 1] == 13)) partEnd--;
+            if (partEnd - after >= 2 && body[partEnd - 2] == 13 && body[partEnd - 1] == 10) partEnd -= 2;
 
             var part = body.AsSpan(after, partEnd - after).ToArray();
 

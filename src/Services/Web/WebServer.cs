@@ -93,7 +93,12 @@ public sealed class WebServer : IDisposable
         }
 
         long length = headers.TryGetValue("Content-Length", out var cl) && long.TryParse(cl, out var parsed) ? parsed : 0;
-        if (length > MaxBodyBytes) throw new InvalidDataException("请求体太大");
+        if (length > MaxBodyBytes)
+        {
+            // 先答 413（与 HttpResponse.Error 同样的 JSON），网页才能显示原因，而不是连接被断
+            await WriteResponseAsync(stream, HttpResponse.Error(413, "请求体太大"), false, ct);
+            return null;
+        }
         var body = new byte[length];
         int already = (int)Math.Min(head.Length - (headerEnd + 4), length);
         Array.Copy(all, headerEnd + 4, body, 0, already);

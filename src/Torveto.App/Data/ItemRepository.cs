@@ -331,12 +331,12 @@ LIMIT $n";
         }
         if (!string.IsNullOrWhiteSpace(filters.ProjectId))
         {
-            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.project_id=$project)");
+            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.project_id=$project AND rr.deleted_at IS NULL)");
             cmd.Parameters.AddWithValue("$project", filters.ProjectId);
         }
         if (!string.IsNullOrWhiteSpace(filters.EventId))
         {
-            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.event_id=$event)");
+            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.event_id=$event AND rr.deleted_at IS NULL)");
             cmd.Parameters.AddWithValue("$event", filters.EventId);
         }
 
@@ -367,12 +367,12 @@ LIMIT $n";
         using var cmd = conn.CreateCommand();
         if (!string.IsNullOrWhiteSpace(projectId))
         {
-            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.project_id=$p)");
+            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.project_id=$p AND rr.deleted_at IS NULL)");
             cmd.Parameters.AddWithValue("$p", projectId);
         }
         if (!string.IsNullOrWhiteSpace(eventId))
         {
-            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.event_id=$e)");
+            where.Add("EXISTS (SELECT 1 FROM record_relations rr WHERE rr.user_id=i.user_id AND (rr.from_record_id=i.id OR rr.to_record_id=i.id) AND rr.event_id=$e AND rr.deleted_at IS NULL)");
             cmd.Parameters.AddWithValue("$e", eventId);
         }
         var whereSql = string.Join(" AND ", where);

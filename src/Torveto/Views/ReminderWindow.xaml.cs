@@ -133,7 +133,7 @@ public partial class ReminderWindow
     /// <summary>操作后按剩余未办刷新；都处理完了就关窗。</summary>
     private void Refresh()
     {
-        var groups = _service.Collect(includeAll: false);
+        var groups = _service.Collect(includeAll: true);
         if (groups.Count == 0)
             Close();
         else
