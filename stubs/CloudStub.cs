@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace Torveto.Stubs;
 
@@ -146,6 +147,8 @@ public sealed class CloudStub
 
         app.MapPost("/api/sync", async (HttpContext ctx) =>
         {
+            // 一轮同步可带 24 MiB 附件（Base64）加上百条记录，超过 Kestrel 默认的约 30 MB；客户端没有总上限，这里也不设
+            ctx.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = null;
             string token = Token(ctx);
             var request = await Body(ctx);
             lock (_gate)
@@ -178,6 +181,9 @@ public sealed class CloudStub
         {
             if (node is null || string.IsNullOrWhiteSpace(key)) return;
             var list = account.Kinds[kind];
+            // 记录和关联：比手上这份旧的不收（客户端拉取时也留 UpdatedAt 较新的）；删除总是收下，客户端让远端删除胜出
+            if (kind is "Items" or "Relations" && (bool?)node["Deleted"] != true
+                && list.FirstOrDefault(e => e.Key == key) is { } held && UpdatedAt(node) < UpdatedAt(held.Data)) return;
             list.RemoveAll(e => e.Key == key);
             list.Add(new Entry(++account.Seq, key, device, node.DeepClone()));
         }
@@ -209,6 +215,8 @@ public sealed class CloudStub
         response["More"] = more;
         return response;
     }
+
+    private static DateTime UpdatedAt(JsonNode node) => node["UpdatedAt"] is JsonValue v && v.TryGetValue(out DateTime t) ? t : DateTime.MinValue;
 
     private IResult NativeState(string flow)
     {
