@@ -73,7 +73,8 @@ public static class ImageService
 
         // 带透明度的格式编成 PNG（保留 alpha），其他一律 JPEG 85
         string fmt = src.Format.ToString();
-        bool hasAlpha = fmt.Contains("Argb") || fmt.Contains("Rgba");
+        bool hasAlpha = fmt.Contains("Argb") || fmt.Contains("Rgba", StringComparison.OrdinalIgnoreCase)
+                     || fmt.Contains("Bgra", StringComparison.OrdinalIgnoreCase);
 
         using var outMs = new MemoryStream();
         if (!hasAlpha)
@@ -211,6 +212,8 @@ public static class ImageService
             case 7: bmp.RotateFlip(RotateFlipType.Rotate270FlipX); break;
             case 8: bmp.RotateFlip(RotateFlipType.Rotate270FlipNone); break;
         }
+        // 像素已经转正：去掉复制过来的方向标签，免得看图软件再转一次
+        try { bmp.RemovePropertyItem(0x0112); } catch (ArgumentException) { }
         return bmp;
     }
 }

@@ -651,21 +651,21 @@ public class MemoryService
     internal static bool IsKnownTag(string t) =>
         TagVocabulary.Any(v => string.Equals(v, t.Trim(), StringComparison.Ordinal));
 
-    private static void AddTag(string? t, ref List<string> result)
+    private static void AddTag(string? t, ref List<string> result, bool vocabularyOnly = true)
     {
         if (string.IsNullOrWhiteSpace(t)) return;
         var clean = t.Trim();
-        if (!IsKnownTag(clean)) return;
+        if (vocabularyOnly && !IsKnownTag(clean)) return;
         if (result.Any(x => string.Equals(x, clean, StringComparison.Ordinal))) return;
         result.Add(clean);
     }
 
-    /// <summary>AI 给的标签优先，已有标签排在后面；只保留词表里的词，最多 8 个。</summary>
+    /// <summary>AI 给的标签优先，只保留词表里的词；已有标签（采集时打的来源/分类标签等）排在后面原样保留；最多 8 个。</summary>
     public static List<string> NormalizeTags(IEnumerable<string>? aiTags, IEnumerable<string>? existingTags = null)
     {
         var result = new List<string>();
         foreach (var t in aiTags ?? Enumerable.Empty<string>()) AddTag(t, ref result);
-        foreach (var t in existingTags ?? Enumerable.Empty<string>()) AddTag(t, ref result);
+        foreach (var t in existingTags ?? Enumerable.Empty<string>()) AddTag(t, ref result, vocabularyOnly: false);
         if (result.Count == 0) result.Add("生活");   // 兜底
         return result.Take(8).ToList();
     }
@@ -943,6 +943,18 @@ public class MemoryService
     public int BurnAll()
     {
         var all = _repo.All();
+        // 和 Delete 一样：先为当前用户写下每条的删除墓碑，免得下次同步又从云端拉回来。
+        var owner = Repo.ScopeUserId;
+        if (!string.IsNullOrEmpty(owner) && owner != "local")
+        {
+            Sync.ScopeUserId = owner;
+            var deletedAt = Torveto.Data.Db.UtcNowFloored();
+            foreach (var it in all)
+            {
+                try { Sync.AddTombstone(it.Id, deletedAt); }
+                catch (Exception ex) { App.LogInfo($"写删除墓碑失败 {it.Id}: {ex.Message}"); }
+            }
+        }
         int n = _repo.DeleteAll();
         foreach (var it in all)
         {
@@ -951,7 +963,16 @@ public class MemoryService
                 try { File.Delete(Path.Combine(_uploadsDir, it.StoredName)); } catch (IOException) { }
             }
         }
+        // 向量里存着正文片段，一并删掉；工作区先记下（调用方随后可能就退出登录了）
+        var ws = WorkspaceId;
+        var burned = all.Select(it => it.Id).ToHashSet(StringComparer.Ordinal);
+        _ = Task.Run(async () =>
+        {
+            try { await _vectors.PruneOrphansAsync(ws, id => !burned.Contains(id)); }
+            catch (Exception ex) { Trace.TraceWarning("Vector burn failed: {0}", ex.Message); }
+        });
         InvalidateSearchCache();
+        App.Sync?.RequestSync(2500);
         return n;
     }
 }

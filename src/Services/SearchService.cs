@@ -150,7 +150,7 @@ public class SearchService
         }
 
         var chosen = scored.Take(Math.Max(resultLimit, 8)).ToList();
-        double best = bestSim.Count > 0 ? bestSim.Values.Max() : 0;
+        double best = chosen.Count > 0 ? chosen.Max(x => x.sim) : 0;
         // 关键信号：FTS 按词命中是确定性的（搜「上海出差」只命中含这两个词的几行）——
         // 向量相似度可能全低于阈值，但只要关键词召回了匹配行就该答，不能因语义分凑不齐就放弃
         bool confident = best >= ThresholdConfident || (chosen.Count > 0 && chosen[0].fts && ftsRank.GetValueOrDefault(chosen[0].item.Id, 999) <= 3);

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Torveto.Config;
 using Torveto.Data;
+using Torveto.Models;
 using Torveto.Services;
 using Torveto.Services.Meeting;
 using Xunit;
@@ -100,10 +101,17 @@ public class AiTests
             await vectors.UpsertAsync(ai, MemoryService.WorkspaceId, item.Id, item.Title + "\n" + item.Content, default, ai.EmbeddingModelName, 1);
         }
 
-        var result = await new SearchService(repo, vectors, ai).AskAsync("哪家咖啡店的拿铁好喝", limit: 3);
+        var search = new SearchService(repo, vectors, ai);
+        var result = await search.AskAsync("哪家咖啡店的拿铁好喝", limit: 3);
         Assert.Equal(coffee.Id, result.Sources.First().Id);
         Assert.DoesNotContain(result.Sources, s => s.Id == report.Id);
         Assert.False(string.IsNullOrWhiteSpace(result.Answer));
+
+        // 筛选把最像的那条排除在外时，不能借它的相似度说「有把握」
+        var outside = await search.AskAsync("哪家咖啡店的拿铁好喝", limit: 3,
+            filters: new SearchFilters(From: DateTime.UtcNow.AddYears(-5), To: DateTime.UtcNow.AddYears(-4)));
+        Assert.Empty(outside.Sources);
+        Assert.False(outside.Confident);
     }
 
     [Fact]

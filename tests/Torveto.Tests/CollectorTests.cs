@@ -57,5 +57,10 @@ public class CollectorTests
         Assert.Equal(MessageCategory.Finance, bill.Category);
         Assert.Contains("¥1,280.50", bill.Entities["money"]);
         Assert.Contains("95588", bill.Tags);
+
+        // 整理时 AI 标签走词表，采集时打的来源/分类标签要留下
+        var sms = new CollectedMessage { Type = MessageType.SMS, From = "95588", Category = bill.Category, Tags = bill.Tags };
+        var tags = Torveto.Services.MemoryService.NormalizeTags(["工作", "账单明细"], Torveto.Services.MemoryService.MessageToTags(sms));
+        Assert.Equal(["工作", "95588", "SMS", "短信", "账单"], tags);
     }
 }

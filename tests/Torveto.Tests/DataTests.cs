@@ -37,6 +37,10 @@ public class DataTests
         Assert.Equal("周五交季度报告", repo.List(tag: ItemRepository.TodoFilter).Items.Single().Title);
         Assert.Equal(3, repo.List(tag: "全部").Total);
 
+        var coffee = byQuery.Single();
+        repo.UpdateField(coffee.Id, "tags", new List<string> { "生活", "咖啡" });
+        Assert.Equal(["生活", "咖啡"], repo.Get(coffee.Id)!.Tags);
+
         var page = repo.List(limit: 2, offset: 2);
         Assert.Equal(3, page.Total);
         Assert.Equal("旧事", page.Items.Single().Title);

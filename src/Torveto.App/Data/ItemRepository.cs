@@ -68,7 +68,7 @@ public class ItemRepository
             if (existing != null)
             {
                 using var upd = conn.CreateCommand();
-                upd.CommandText = "UPDATE items SET title=$t, content=$c, summary=$s, tags=$g, updated_at=$u WHERE id=$id";
+                upd.CommandText = "UPDATE items SET title=$t, content=$c, summary=$s, tags=$g, updated_at=$u, index_status='outdated', index_error=NULL WHERE id=$id";
                 upd.Parameters.AddWithValue("$t", item.Title);
                 upd.Parameters.AddWithValue("$c", item.Content);
                 upd.Parameters.AddWithValue("$s", item.Summary);
@@ -501,7 +501,7 @@ WHERE id=$id AND user_id=$u";
         using var conn = Db.Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = $"UPDATE items SET {field}=$v, updated_at=$u, index_status='outdated', index_error=NULL WHERE id=$id AND user_id=$usr";
-        cmd.Parameters.AddWithValue("$v", value ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("$v", value is IEnumerable<string> list ? Item.ToJsonList(list) : value ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$u", Db.IsoNow());
         cmd.Parameters.AddWithValue("$id", id);
         cmd.Parameters.AddWithValue("$usr", Uid);

@@ -473,7 +473,7 @@ public static class Db
     public static string IsoNow() => Iso(Floor(DateTime.UtcNow));
 
     /// <summary>把一个 DateTime 转成 UTC 并格式化成契约要求的 ISO。</summary>
-    public static string Iso(DateTime utc) => Floor(utc).ToString(IsoFormat);
+    public static string Iso(DateTime utc) => Floor(utc).ToString(IsoFormat, System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>解析收到的 ISO 字符串。失败返回 null。</summary>
     public static DateTime? ParseUtc(string? raw)

@@ -72,6 +72,9 @@ public class VectorStore
                 if (buf.Length > 0)
                     chunks.Add(buf);
                 buf = s;
+                // 没有标点的超长句按 200 字硬切
+                for (; buf.Length > MaxChunkChars; buf = buf[MaxChunkChars..])
+                    chunks.Add(buf[..MaxChunkChars]);
             }
         }
 
@@ -292,7 +295,12 @@ public class VectorStore
         if (query.Length == 0)
             return new List<SearchHit>();
 
-        var store = await LoadAsync(ws);
+        // 和写入同一把锁：写文件时先截断，不加锁会读到半截文件、当成没有向量
+        var gate = LockFor(ws);
+        await gate.WaitAsync(ct);
+        StoreFile store;
+        try { store = await LoadAsync(ws); }
+        finally { gate.Release(); }
         if (store.Items.Count == 0)
             return new List<SearchHit>();
 
@@ -354,7 +362,10 @@ public class VectorStore
 
     public async Task<bool> IsEmptyAsync(string ws)
     {
-        return (await LoadAsync(ws)).Items.Count == 0;
+        var gate = LockFor(ws);
+        await gate.WaitAsync();
+        try { return (await LoadAsync(ws)).Items.Count == 0; }
+        finally { gate.Release(); }
     }
 
     private sealed class ChunkEntry
