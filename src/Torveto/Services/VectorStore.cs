@@ -116,6 +116,15 @@ public class VectorStore
         }
     }
 
+    /// <summary>只读时也拿写入那把锁：写文件时先截断，不加锁会读到半截文件、当成没有向量。</summary>
+    private async Task<StoreFile> LoadLockedAsync(string ws, CancellationToken ct = default)
+    {
+        var gate = LockFor(ws);
+        await gate.WaitAsync(ct);
+        try { return await LoadAsync(ws); }
+        finally { gate.Release(); }
+    }
+
     /// <summary>为旧格式（无 stable chunkId）的 chunk 补默认值。</summary>
     private static void Normalize(StoreFile store)
     {
@@ -295,12 +304,7 @@ public class VectorStore
         if (query.Length == 0)
             return new List<SearchHit>();
 
-        // 和写入同一把锁：写文件时先截断，不加锁会读到半截文件、当成没有向量
-        var gate = LockFor(ws);
-        await gate.WaitAsync(ct);
-        StoreFile store;
-        try { store = await LoadAsync(ws); }
-        finally { gate.Release(); }
+        var store = await LoadLockedAsync(ws, ct);
         if (store.Items.Count == 0)
             return new List<SearchHit>();
 
@@ -362,10 +366,7 @@ public class VectorStore
 
     public async Task<bool> IsEmptyAsync(string ws)
     {
-        var gate = LockFor(ws);
-        await gate.WaitAsync();
-        try { return (await LoadAsync(ws)).Items.Count == 0; }
-        finally { gate.Release(); }
+        return (await LoadLockedAsync(ws)).Items.Count == 0;
     }
 
     private sealed class ChunkEntry
