@@ -85,7 +85,15 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
 
         _taskId = Guid.NewGuid().ToString("D");
         App.LogInfo($"流式 ASR 连接: {asrUrl} 模型={_model} task={_taskId[..8]}");
-        await ws.ConnectAsync(new Uri(asrUrl), cancellationToken);
+        try
+        {
+            await ws.ConnectAsync(new Uri(asrUrl), cancellationToken);
+        }
+        catch
+        {
+            ws.Dispose();
+            throw;
+        }
         _ws = ws;
 
         var lang = string.IsNullOrWhiteSpace(language) ? "zh" : language;

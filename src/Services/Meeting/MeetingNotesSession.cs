@@ -138,6 +138,9 @@ public class MeetingNotesSession : IAsyncDisposable
             if (_recorder is IStreamingAudioSource r) r.PcmChunkReady -= OnPcmChunk;
             try { await _streaming!.StopAsync(CancellationToken.None); } catch { }
          }
+         // 处理循环也收掉，会话回到空闲，可以重试
+         _cts.Cancel();
+         State = RecordingState.Idle;
          throw;
       }
    }
@@ -301,11 +304,11 @@ public class MeetingNotesSession : IAsyncDisposable
                   TranscriptionLatencyMs = sw.ElapsedMilliseconds
                };
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                throw;
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException) // 请求超时也算网络类失败
             {
                lastEx = ex;
                App.LogInfo($"段 #{segment.SegmentIndex} 转写暂时失败: {ex.Message}");

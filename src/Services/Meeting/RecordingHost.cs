@@ -79,10 +79,11 @@ public sealed class RecordingHost : IAsyncDisposable
       _status = "正在打开麦克风…";
       Push();
 
+      MeetingNotesSession? session = null;
       try
       {
          var settings = MeetingSettings.From(App.Config, App.DataDir);
-         var session = new MeetingNotesSession(settings, App.Memory.Ai);
+         session = new MeetingNotesSession(settings, App.Memory.Ai);
 
          // 会话回调来自后台线程，Push 里再转到 UI 线程
          session.TranscriptUpdated += OnTranscript;
@@ -99,6 +100,7 @@ public sealed class RecordingHost : IAsyncDisposable
       {
          _status = $"没能开始录音：{ex.Message}";
          App.LogInfo($"会议录音启动失败：{ex}");
+         if (session is not null) await session.DisposeAsync();
       }
       finally
       {

@@ -16,6 +16,7 @@ public sealed class RotatingStreamingSpeechToText : IStreamingSpeechToText, IAsy
    private IStreamingSpeechToText? _inner;
    private CancellationTokenSource? _cts;
    private Task? _loop;
+   private Task? _rotation; // 正在进行的那次轮转
    private bool _started;
    private bool _rotating;
 
@@ -76,7 +77,8 @@ public sealed class RotatingStreamingSpeechToText : IStreamingSpeechToText, IAsy
       };
       inner.Error += ex => Error?.Invoke(ex);
 
-      await inner.StartAsync(_language, ct);
+      try { await inner.StartAsync(_language, ct); }
+      catch { await inner.DisposeAsync(); throw; }
       return inner;
    }
 
@@ -106,7 +108,7 @@ public sealed class RotatingStreamingSpeechToText : IStreamingSpeechToText, IAsy
             if (wait > TimeSpan.Zero)
                await Task.Delay(wait, ct);
             since.Restart();
-            await RotateAsync(ct);
+            await (_rotation = RotateAsync(ct));
          }
       }
       catch (OperationCanceledException) { /* 正常退出 */ }
@@ -193,6 +195,8 @@ public sealed class RotatingStreamingSpeechToText : IStreamingSpeechToText, IAsy
 
    private async Task StopInnerAsync()
    {
+      // 正赶上轮转：等新连接接上、攒着的音频补发过去，再收尾它
+      if (_rotation is { } rotation) await rotation;
       IStreamingSpeechToText? inner;
       lock (_gate)
       {

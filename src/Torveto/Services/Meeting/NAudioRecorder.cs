@@ -35,7 +35,7 @@ public class NAudioRecorder : IAudioRecorder, IStreamingAudioSource
         // 选择麦克风设备
         int deviceNumber = _settings.MicrophoneDeviceNumber >= 0
             ? _settings.MicrophoneDeviceNumber
-            : 0;
+            : -1; // -1 即 WAVE_MAPPER，系统默认麦克风
 
         _waveIn = new WaveInEvent
         {
@@ -47,7 +47,18 @@ public class NAudioRecorder : IAudioRecorder, IStreamingAudioSource
         _waveIn.DataAvailable += OnDataAvailable;
         _waveIn.RecordingStopped += OnRecordingStopped;
         _isRecording = true;
-        _waveIn.StartRecording();
+        try
+        {
+            _waveIn.StartRecording();
+        }
+        catch
+        {
+            // 没打开（没有麦克风/被占用）：放下设备，下次还能重新开始
+            _isRecording = false;
+            _waveIn.Dispose();
+            _waveIn = null;
+            throw;
+        }
 
         return Task.CompletedTask;
     }
