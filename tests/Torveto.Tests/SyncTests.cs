@@ -38,6 +38,17 @@ public class SyncTests
     }
 
     [Fact]
+    public void Profile_email_synced_in_mixed_case_is_still_found_by_email()
+    {
+        using var dir = new TempDataDir();
+        var users = new UserRepository();
+        users.Initialize();
+        users.Create(new User { Id = "u1", Username = "zhang", PasswordHash = "h", Salt = "s", CreatedAt = DateTime.UtcNow });
+        users.UpdateProfile("u1", "zhang", "Zhang@Example.com");
+        Assert.Equal("u1", users.GetByEmail("zhang@example.com")?.Id);
+    }
+
+    [Fact]
     public void Email_code_check_refuses_empty_or_unknown_codes_and_validates_addresses()
     {
         var verification = new EmailVerificationService(new ResendEmailService(""));

@@ -105,7 +105,7 @@ VALUES($id, $u, $e, $h, $s, $c)";
         using var cmd = con.CreateCommand();
         cmd.CommandText = "UPDATE users SET username=$u, email=$e WHERE id=$id";
         cmd.Parameters.AddWithValue("$u", username);
-        cmd.Parameters.AddWithValue("$e", email ?? (object)DBNull.Value);
+        cmd.Parameters.AddWithValue("$e", email?.ToLowerInvariant() ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("$id", id);
         cmd.ExecuteNonQuery();
     }
@@ -139,7 +139,7 @@ VALUES($id, $u, $e, $h, $s, $c)
 ON CONFLICT(id) DO UPDATE SET username=excluded.username, email=excluded.email";
             cmd.Parameters.AddWithValue("$id", user.Id);
             cmd.Parameters.AddWithValue("$u", user.Username);
-            cmd.Parameters.AddWithValue("$e", email ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$e", email?.ToLowerInvariant() ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("$h",
                 Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)));
             cmd.Parameters.AddWithValue("$s",

@@ -171,6 +171,7 @@ namespace Torveto.Services.Sync
 
             try
             {
+                var startedUtc = DateTime.UtcNow;
                 bool drained = false;
                 int pushedTotal = 0, pulledTotal = 0;
                 int round = 1;
@@ -193,9 +194,10 @@ namespace Torveto.Services.Sync
                 }
 
                 // 积压全部消化完：推送水位直接对齐本机最大修改时间
+                // （不超过这次同步开始的时间：同步期间新写的还没发出去）
                 if (drained)
                 {
-                    var stampUtc = DateTime.UtcNow;
+                    var stampUtc = startedUtc;
                     var itemMax = _store.MaxItemTs();
                     if (itemMax > DateTime.UnixEpoch && itemMax <= stampUtc) { _store.SetPushTs("items", itemMax); }
                     var chatMax = _store.MaxChatTs();
@@ -206,8 +208,8 @@ namespace Torveto.Services.Sync
 
                 return true;
             }
-            catch (OperationCanceledException) { return false; }
-            catch (Exception ex)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return false; }
+            catch (Exception ex) // 服务器超时（HttpClient 超时也抛取消）同样记下原因
             {
                 LastError = ex.Message;
                 App.LogInfo("同步失败: " + ex.GetType().Name + " " + ex.Message);
@@ -235,6 +237,7 @@ namespace Torveto.Services.Sync
             var sinceRelations = _store.GetSeqCursor("relations");
 
             // 待推：自推送水位之后本机发生过的修改
+            var listedUtc = DateTime.UtcNow;
             var itemWatermark = _store.GetPushTs("items");
             var chatWatermark = _store.GetPushTs("chat");
             var changed = _memory.Repo.ListChangedSince(itemWatermark, 500);
@@ -277,7 +280,7 @@ namespace Torveto.Services.Sync
             }
 
             // 附件：随本轮顺带推送待上传的（数量与体积都设上限，剩下的留待下一轮）
-            var (files, sentFileIds) = CollectFiles(changed);
+            var (files, sentFileIds, heldAt) = CollectFiles(changed);
             request.Files = files;
 
             var pushed = request.Items.Count + request.Chat.Count + request.Files.Count + request.Relations.Count;
@@ -295,8 +298,8 @@ namespace Torveto.Services.Sync
             }
 
             // 本轮没有待推记录时，推送水位对齐本机最大修改时间
-            // （不超过当前时间，避免把未来时间戳当成已同步）。
-            var stampUtc = DateTime.UtcNow;
+            // （不超过本轮列出待推之前的时间：等服务器时新写的还没发，也避免把未来时间戳当成已同步）。
+            var stampUtc = listedUtc;
             if (changed.Count == 0)
             {
                 var localMax = _store.MaxItemTs();
@@ -319,8 +322,8 @@ namespace Torveto.Services.Sync
             if (resp.SinceSeqFiles is long seqFiles) { _store.SetSeqCursor("files", seqFiles); }
             if (resp.SinceSeqProfile is long seqProfile) { _store.SetSeqCursor("profile", seqProfile); }
             if (resp.SinceSeqRelations is long seqRel) { _store.SetSeqCursor("relations", seqRel); }
-            // 只有本轮确实发出去的记录才推进推送水位
-            if (changed.Count > 0) { _store.SetPushTs("items", changed.Max(i => i.UpdatedAt)); }
+            // 只有本轮确实发出去的记录才推进推送水位；附件超出本轮预算的记录停在它之前，下一轮连附件再发
+            if (changed.Count > 0) { _store.SetPushTs("items", heldAt?.AddTicks(-10) ?? changed.Max(i => i.UpdatedAt)); }
             if (chats.Count > 0) { _store.SetPushTs("chat", chats.Max(c => c.CreatedAtUtc)); }
             if (localRelations.Count > 0) { _store.SetPushTs("relations", localRelations.Max(r => r.UpdatedAt)); }
 
@@ -344,13 +347,13 @@ namespace Torveto.Services.Sync
         }
 
         /// <summary>挑出本轮待推送的本地附件（若本机有），控制单轮数量与总体积。</summary>
-        private (List<WireFile> files, List<string> ids) CollectFiles(IEnumerable<Item> changed)
+        private (List<WireFile> files, List<string> ids, DateTime? heldAt) CollectFiles(IEnumerable<Item> changed)
         {
             var list = new List<WireFile>();
             var ids = new List<string>();
 
             var uploadsDir = _memory.UploadsDir;
-            if (string.IsNullOrEmpty(uploadsDir)) { return (list, ids); }
+            if (string.IsNullOrEmpty(uploadsDir)) { return (list, ids, null); }
 
             long budget = 0;
 
@@ -368,7 +371,7 @@ namespace Torveto.Services.Sync
 
                 // Base64 体积（约 1.33 倍）计入预算
                 long costEstimate = ((info.Length + 2) / 3) * 4;
-                if (budget + costEstimate > SyncFileBudgetBytes) { break; } // 剩下的等下一轮
+                if (budget + costEstimate > SyncFileBudgetBytes) { return (list, ids, it.UpdatedAt); } // 剩下的等下一轮
 
                 try
                 {
@@ -388,7 +391,7 @@ namespace Torveto.Services.Sync
                     App.LogInfo($"附件读取失败 {it.StoredName}: {ex.Message}");
                 }
             }
-            return (list, ids);
+            return (list, ids, null);
         }
 
         /// <summary>把服务器下发的内容合并进本地库。返回新增/更新的条目数。</summary>

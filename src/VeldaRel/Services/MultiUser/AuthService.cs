@@ -392,6 +392,8 @@ public static class AuthService
                 using var req = new HttpRequestMessage(HttpMethod.Get, url + "/api/auth/me");
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                 using var resp = await CloudHttp.SendAsync(req);
+                // 校验期间已重新登录或换了账号：结果只管旧 token，不动新会话
+                if (SyncToken != token) return;
                 if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
                     // token 已过期或被注销 —— 清掉，让下次操作走登录引导
