@@ -57,8 +57,8 @@ public partial class MainWindow : Window
         Rect wa = SystemParameters.WorkArea;
         if (ActualWidth > wa.Width * 0.95) Width = wa.Width * 0.92;
         if (ActualHeight > wa.Height * 0.95) Height = wa.Height * 0.9;
-        Left = wa.Left + (wa.Width - ActualWidth) / 2;
-        Top = wa.Top + (wa.Height - ActualHeight) / 2;
+        Left = wa.Left + (wa.Width - Width) / 2;   // 刚缩小时 ActualWidth 还是旧尺寸
+        Top = wa.Top + (wa.Height - Height) / 2;
         App.LogInfo($"居中: dpi={dpi:F2} size={ActualWidth:F0}x{ActualHeight:F0} left={Left:F0} top={Top:F0}");
         _origin = App.Api.Origin;
         await InitWebViewAsync();

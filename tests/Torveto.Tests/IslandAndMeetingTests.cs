@@ -17,7 +17,7 @@ public class IslandAndMeetingTests
 
         var sync = new IslandActivity("torveto-sync", "拾遗正在同步", "上传 3", "同步", "#12B76A", null, 30_000, 20);
         Assert.True(await client.CreateAsync(sync));
-        Assert.True(await client.CreateAsync(sync)); // 同 id 再建：409 也算成功，IslandService 接着走更新
+        Assert.False(await client.CreateAsync(sync)); // 同 id 再建：409 不算成功，IslandService 接着走更新
         Assert.True(await client.UpdateAsync(sync with { Subtitle = "下载 5" }));
         var listed = await http.GetStringAsync(island.BaseUrl + "/api/activities");
         Assert.Contains("下载 5", listed);

@@ -1930,7 +1930,7 @@ public sealed class LocalApi
         return Uri.TryCreate(origin, UriKind.Absolute, out var uri) &&
                (uri.Host.Equals("127.0.0.1", StringComparison.Ordinal) ||
                 uri.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-                uri.Host.Equals("::1", StringComparison.Ordinal));
+                uri.Host.Equals("[::1]", StringComparison.Ordinal));
     }
 
     public static PublicItem ToPublic(Item it)

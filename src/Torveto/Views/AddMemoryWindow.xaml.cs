@@ -46,7 +46,16 @@ public partial class AddMemoryWindow : Window
         string? path = files.FirstOrDefault(f => System.IO.Path.GetExtension(f).ToLowerInvariant() is ".jpg" or ".jpeg" or ".png" or ".gif" or ".bmp" or ".webp");
         if (path == null)
         {
-            ContentBox.Text = File.ReadAllText(files[0]);
+            try
+            {
+                ContentBox.Text = File.ReadAllText(files[0]);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // 拖进来的是文件夹，或文件被占用/没有权限
+                MessageBox.Show($"读不了这个文件：{ex.Message}", "拾遗", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             _contentEdited = true;
             return;
         }

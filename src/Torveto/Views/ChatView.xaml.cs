@@ -207,6 +207,13 @@ public partial class ChatView : UserControl
                 sourcesHost.Visibility = Visibility.Visible;
                 ((toggleStack.Children[0] as TextBlock)!).Text = "▾ ";
             };
+            // 单选按钮点不掉勾：已展开时再点一下就收起
+            toggle.PreviewMouseLeftButtonDown += (_, e) =>
+            {
+                if (toggle.IsChecked != true) return;
+                toggle.IsChecked = false;
+                e.Handled = true;
+            };
             toggle.Unchecked += (_, _) =>
             {
                 sourcesHost.Visibility = Visibility.Collapsed;

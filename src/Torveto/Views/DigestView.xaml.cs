@@ -27,7 +27,7 @@ public partial class DigestView : UserControl
         var recent = App.Memory.Repo.Since(since, 500);
         var todo = recent.Where(i => !string.IsNullOrWhiteSpace(i.Todo)).ToList();
 
-        PeriodText.Text = $"{since:yyyy年M月d日} — {DateTime.Now:yyyy年M月d日}";
+        PeriodText.Text = $"{since.ToLocalTime():yyyy年M月d日} — {DateTime.Now:yyyy年M月d日}";
         SummaryText.Text = recent.Count == 0
             ? "过去一周还没有收集内容。"
             : $"过去一周收集了 {recent.Count} 条记忆，其中 {todo.Count} 件有待办。";

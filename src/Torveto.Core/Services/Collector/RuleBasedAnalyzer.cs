@@ -46,7 +46,8 @@ public class RuleBasedAnalyzer
         Add(result, "money", MoneyRx.Matches(text).Select(m => m.Value));
         Add(result, "time", TimeRx.Matches(text).Select(m => m.Value.Trim()).Where(v => v.Length > 1));
         Add(result, "tracking", TrackingRx.Matches(text).Select(m => m.Groups[1].Value));
-        if (CodeRx.IsMatch(text)) result.Category = MessageCategory.Verification;
+        // 会议纪要/飞书是工作消息：提到 code 加数字不当验证码
+        if (CodeRx.IsMatch(text) && message.Type is not (MessageType.MeetingRecord or MessageType.Feishu)) result.Category = MessageCategory.Verification;
 
         if (!string.IsNullOrEmpty(message.From)) result.Tags.Add(message.From);
         result.Tags.Add(message.Type.ToString());

@@ -58,6 +58,7 @@ public class CollectorService : IDisposable
                 try
                 {
                     _lastRun.TryGetValue(source.Name, out var last);
+                    var scannedAt = DateTimeOffset.UtcNow; // 扫描开始之后写入的文件留给下一轮
 
                     var messages = (await source.CollectAsync(last, ct)).ToList();
                     if (messages.Count == 0)
@@ -76,7 +77,7 @@ public class CollectorService : IDisposable
                     }
 
                     var (imported, skipped) = _memory.IngestMessages(messages);
-                    _lastRun[source.Name] = DateTimeOffset.UtcNow;
+                    _lastRun[source.Name] = scannedAt;
                     total += imported;
 
                     Log?.Invoke($"从 {source.Name} 采集到 {messages.Count} 条，入库 {imported} 条，跳过 {skipped} 条");

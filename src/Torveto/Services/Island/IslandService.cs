@@ -54,6 +54,7 @@ public sealed class IslandService : IDisposable
         {
             var dir = Path.GetDirectoryName(exe);
             var info = new System.Diagnostics.ProcessStartInfo { FileName = exe, WorkingDirectory = dir, UseShellExecute = true };
+            _started?.Dispose();
             _started = System.Diagnostics.Process.Start(info);
             SetStatus("正在启动灵动岛…");
             for (var i = 0; i < 40; i++)
@@ -96,6 +97,7 @@ public sealed class IslandService : IDisposable
                 }
         }
         catch { }
+        _started?.Dispose();
         _started = null;
         await Task.Delay(300);
         SetStatus(_config.IslandEnabled ? "已启用，灵动岛未运行" : "已关闭");
@@ -106,7 +108,9 @@ public sealed class IslandService : IDisposable
     {
         if (!await StartAsync()) return false;
         var id = $"torveto-test-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
-        var ok = await _client.CreateAsync(new IslandActivity(id, "拾遗已连接", "这是一条来自拾遗的灵动岛测试消息", "接入", "#2F6BFF", null, 6000, 100));
+        bool ok;
+        try { ok = await _client.CreateAsync(new IslandActivity(id, "拾遗已连接", "这是一条来自拾遗的灵动岛测试消息", "接入", "#2F6BFF", null, 6000, 100)); }
+        catch (Exception) { ok = false; } // 检查之后灵动岛停了或超时
         SetStatus(ok ? "测试消息已发送" : "测试消息发送失败", ok ? null : "activity request failed");
         return ok;
     }
@@ -206,6 +210,7 @@ public sealed class IslandService : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
+        _started?.Dispose();
         _started = null;
     }
 }

@@ -29,7 +29,7 @@ public sealed class NetSpeedIslandClient
     public async Task<bool> CreateAsync(IslandActivity activity, CancellationToken ct = default)
     {
         using var response = await _http.PostAsJsonAsync<object>("api/activities", activity.ToPayload(), ct);
-        return response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.Conflict;
+        return response.IsSuccessStatusCode; // 409（同 id 已存在）算失败，调用方改走更新
     }
 
     public async Task<bool> UpdateAsync(IslandActivity activity, CancellationToken ct = default)
