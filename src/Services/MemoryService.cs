@@ -705,13 +705,7 @@ public class MemoryService
     {
         // 删掉一条记忆时先为当前用户写下删除墓碑，免得下次同步又把它从云端拉回来。
         // 墓碑必须先于本地删除写入。
-        var owner = Repo.ScopeUserId;
-        if (!string.IsNullOrEmpty(owner) && owner != "local")
-        {
-            Sync.ScopeUserId = owner;
-            try { Sync.AddTombstone(item.Id, Torveto.Data.Db.UtcNowFloored()); }
-            catch (Exception ex) { App.LogInfo($"写删除墓碑失败 {item.Id}: {ex.Message}"); }
-        }
+        AddTombstones(new[] { item.Id });
 
         _repo.Delete(item.Id);
         InvalidateSearchCache();
@@ -940,21 +934,25 @@ public class MemoryService
         return merged;
     }
 
+    /// <summary>登录云端账号时为当前用户写下删除墓碑（本机账号不同步，不写）。</summary>
+    private void AddTombstones(IEnumerable<string> ids)
+    {
+        var owner = Repo.ScopeUserId;
+        if (string.IsNullOrEmpty(owner) || owner == "local") return;
+        Sync.ScopeUserId = owner;
+        var deletedAt = Torveto.Data.Db.UtcNowFloored();
+        foreach (var id in ids)
+        {
+            try { Sync.AddTombstone(id, deletedAt); }
+            catch (Exception ex) { App.LogInfo($"写删除墓碑失败 {id}: {ex.Message}"); }
+        }
+    }
+
     public int BurnAll()
     {
         var all = _repo.All();
         // 和 Delete 一样：先为当前用户写下每条的删除墓碑，免得下次同步又从云端拉回来。
-        var owner = Repo.ScopeUserId;
-        if (!string.IsNullOrEmpty(owner) && owner != "local")
-        {
-            Sync.ScopeUserId = owner;
-            var deletedAt = Torveto.Data.Db.UtcNowFloored();
-            foreach (var it in all)
-            {
-                try { Sync.AddTombstone(it.Id, deletedAt); }
-                catch (Exception ex) { App.LogInfo($"写删除墓碑失败 {it.Id}: {ex.Message}"); }
-            }
-        }
+        AddTombstones(all.Select(it => it.Id));
         int n = _repo.DeleteAll();
         foreach (var it in all)
         {
