@@ -951,8 +951,9 @@ public class MemoryService
     public int BurnAll()
     {
         var all = _repo.All();
+        var burned = all.Select(it => it.Id).ToHashSet(StringComparer.Ordinal);
         // 和 Delete 一样：先为当前用户写下每条的删除墓碑，免得下次同步又从云端拉回来。
-        AddTombstones(all.Select(it => it.Id));
+        AddTombstones(burned);
         int n = _repo.DeleteAll();
         foreach (var it in all)
         {
@@ -963,7 +964,6 @@ public class MemoryService
         }
         // 向量里存着正文片段，一并删掉；工作区先记下（调用方随后可能就退出登录了）
         var ws = WorkspaceId;
-        var burned = all.Select(it => it.Id).ToHashSet(StringComparer.Ordinal);
         _ = Task.Run(async () =>
         {
             try { await _vectors.PruneOrphansAsync(ws, id => !burned.Contains(id)); }
