@@ -38,7 +38,7 @@ public class SyncTests
     }
 
     [Fact]
-    public void Profile_email_synced_in_mixed_case_is_still_found_by_email()
+    public void Profile_email_saved_in_mixed_case_is_still_found_by_email()
     {
         using var dir = new TempDataDir();
         var users = new UserRepository();
