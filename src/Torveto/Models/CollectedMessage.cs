@@ -2,37 +2,34 @@ using System.Text.Json.Serialization;
 
 namespace Torveto.Models;
 
-[JsonConverter(typeof(JsonStringEnumConverter))]
-public enum MessageType
-{
-    Email = 0,
-    MeetingRecord = 1,
-    SMS = 2,
-    WeChat = 3,
-    Feishu = 4
-}
-
-public enum MessageStatus
-{
-    Collected = 0,    // 已收集,未生成基础提炼
-    Uploaded = 1,     // 已生成基础提炼
-    Failed = 2        // 基础提炼生成失败
-}
-
 /// <summary>
-/// 时序记忆分类：用于剪贴板「按分类粒度检测」与检索层。
-/// 标签由模型判定（ClassifyTemporalCategory），代码只做枚举解析与短期归并。
+/// Canonical message record produced by any collector (Outlook / OA / Feishu / booking services...).
+/// A collector's only job is to emit one of these; everything downstream does not care where it came from.
 /// </summary>
-[JsonConverter(typeof(JsonStringEnumConverter))]
-public enum MessageCategory
+public class CollectedMessage
 {
-    Uncategorized = 0,
-    Todo,         // 待办/TODO：我的任务、几点前交
-    Schedule,     // 时间安排/行程：几号几点、出差、会议时间
-    Verification, // 验证码
-    Finance,      // 金融/支付/账单额度
-    Logistics,    // 物流取件
-    Work,         // 工作往来
-    Personal,     // 个人随手记
-    Promotion     // 广告/推广（常规过滤）
+    [JsonPropertyName("Id")] public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    [JsonPropertyName("Source")] public string Source { get; set; } = string.Empty;
+    [JsonPropertyName("SourceId")] public string SourceId { get; set; } = string.Empty;
+    [JsonPropertyName("Type")] public MessageType Type { get; set; }
+    [JsonPropertyName("From")] public string? From { get; set; }
+    [JsonPropertyName("To")] public string? To { get; set; }
+    [JsonPropertyName("Subject")] public string Subject { get; set; } = string.Empty;
+    [JsonPropertyName("Body")] public string Body { get; set; } = string.Empty;
+    [JsonPropertyName("OccurredAt")] public DateTimeOffset OccurredAt { get; set; }
+    [JsonPropertyName("CollectedAt")] public DateTimeOffset CollectedAt { get; set; } = DateTimeOffset.UtcNow;
+    [JsonPropertyName("Attachments")] public List<string> Attachments { get; set; } = new();
+    [JsonPropertyName("Tags")] public List<string> Tags { get; set; } = new();
+    [JsonPropertyName("Entities")] public Dictionary<string, List<string>> Entities { get; set; } = new();
+    [JsonPropertyName("Category")] public MessageCategory Category { get; set; }
+    [JsonPropertyName("Status")] public MessageStatus Status { get; set; }
+    [JsonPropertyName("Metadata")] public Dictionary<string, string> Metadata { get; set; } = new();
+}
+
+public class AnalysisResult
+{
+    public MessageCategory Category { get; set; }
+    public double Confidence { get; set; }
+    public List<string> Tags { get; set; } = new();
+    public Dictionary<string, List<string>> Entities { get; set; } = new();
 }
