@@ -176,7 +176,7 @@ public partial class App : Application
         }
 
         // 启动后后台补齐语义向量，不阻塞界面。
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try { await Memory.BackfillVectorsAsync(); }
             catch (Exception ex) { Log("向量回填失败: " + ex.Message); }

@@ -12,8 +12,8 @@ namespace Torveto;
 public partial class MainWindow : Window
 {
     // 灵动岛状态名到网页视图（location.hash）的映射；首页对应空 hash。
-    private static readonly System.Collections.Generic.Dictionary<string, string> ViewToHash =
-        new(System.StringComparer.Ordinal)
+    private static readonly Dictionary<string, string> ViewToHash =
+        new(StringComparer.Ordinal)
         {
             ["home"] = "", ["library"] = "library", ["chat"] = "ask", ["digest"] = "digest",
             ["settings"] = "settings", ["record"] = "record",
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         if (recorder != null)
         {
             _recorder = null;
-            try { recorder.DisposeAsync().AsTask().Wait(System.TimeSpan.FromSeconds(3)); }
+            try { recorder.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3)); }
             catch { /* 释放失败不连累退出 */ }
         }
         base.OnClosed(e);

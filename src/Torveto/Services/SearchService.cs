@@ -123,7 +123,7 @@ public class SearchService
         var terms = LocalTerms(query);
         if (terms.Count == 0) terms.Add(query);
 
-        static int? RankOf(Dictionary<string, int> ranks, string id) => ranks.TryGetValue(id, out var rank) ? rank : (int?)null;
+        static int? RankOf(Dictionary<string, int> ranks, string id) => ranks.TryGetValue(id, out var rank) ? rank : null;
 
         var scored = candidates
             .Select(r => 
@@ -192,7 +192,7 @@ public class SearchService
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Trace.TraceWarning("Answer generation fallback: {0}", ex.Message);
+                    Trace.TraceWarning("Answer generation fallback: {0}", ex.Message);
                     // 模型偶发失败时退回纯检索结果（来源已列出），但别再说「（暂时不可用）」
                     answer = "我找到这些可能相关的记忆，答案可以从来源里确认：";
                 }
@@ -223,7 +223,7 @@ public class SearchService
 
         // 涉及范围的问题（「这周」「有哪些」「最近在忙啥」）要把时间附近的记忆都翻出来，
         // 不然只捞到一两个相关的，AI 就会说「只能帮你记得上海出差」，其实还有英语计划书。
-        bool wide = System.Text.RegularExpressions.Regex.IsMatch(query, @"(都|全部|所有|一共|哪些|这周|本周|上周|最近|总结|汇总|复盘)");
+        bool wide = Regex.IsMatch(query, @"(都|全部|所有|一共|哪些|这周|本周|上周|最近|总结|汇总|复盘)");
         int limit = wide ? 14 : 8;
         int recentExtra = wide ? 10 : 4; // 无条件附带的最近记忆数
 

@@ -15,7 +15,7 @@ public partial class AddMemoryWindow : Window
         InitializeComponent();
         ContentBox.GotFocus += (_, _) =>
         {
-            if (!_contentEdited && ContentBox.Text.StartsWith("写下此刻", System.StringComparison.Ordinal))
+            if (!_contentEdited && ContentBox.Text.StartsWith("写下此刻", StringComparison.Ordinal))
             {
                 ContentBox.Text = string.Empty;
                 _contentEdited = true;
@@ -65,7 +65,7 @@ public partial class AddMemoryWindow : Window
 
     private void OnSubmit(object sender, RoutedEventArgs e)
     {
-        string content = _contentEdited || !ContentBox.Text.StartsWith("写下此刻", System.StringComparison.Ordinal)
+        string content = _contentEdited || !ContentBox.Text.StartsWith("写下此刻", StringComparison.Ordinal)
             ? ContentBox.Text : string.Empty;
         App.Memory.Ingest(content, _imagePath, out string err);
         if (err != null)

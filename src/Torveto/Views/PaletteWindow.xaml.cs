@@ -84,7 +84,7 @@ public partial class PaletteWindow
         }
     }
 
-    private void Render(System.Collections.Generic.List<Item> items, string title, bool? confident = null)
+    private void Render(List<Item> items, string title, bool? confident = null)
     {
         Results.Children.Clear();
 

@@ -202,7 +202,7 @@ public static class AuthService
     // ---------------- 邮箱验证码 + 注册（委托给 EmailVerificationService） ----------------
 
     /// <summary>发送邮箱验证码。配了账号服务器就走服务端 /api/auth/send-code，否则走本地。</summary>
-    public static async System.Threading.Tasks.Task<(bool ok, string message)> SendVerificationCodeAsync(string email)
+    public static async Task<(bool ok, string message)> SendVerificationCodeAsync(string email)
     {
         var cloud = App.Config.AuthServerUrl;
         if (!string.IsNullOrWhiteSpace(cloud))
@@ -385,7 +385,7 @@ public static class AuthService
         var url = (App.Config.AuthServerUrl ?? string.Empty).TrimEnd('/');
         if (string.IsNullOrWhiteSpace(token) || url.Length == 0) return;
 
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try
             {
@@ -444,7 +444,7 @@ public static class AuthService
             : null;
     }
 
-    private static async System.Threading.Tasks.Task<(bool ok, string message)> CloudSendCode(
+    private static async Task<(bool ok, string message)> CloudSendCode(
         string email, string serverUrl)
     {
         try
@@ -543,7 +543,7 @@ public static class AuthService
         var url = (App.Config.AuthServerUrl ?? string.Empty).TrimEnd('/');
         if (!string.IsNullOrWhiteSpace(token) && url.Length > 0)
         {
-            _ = System.Threading.Tasks.Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 try
                 {
