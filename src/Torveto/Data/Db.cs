@@ -65,7 +65,7 @@ public static class Db
             CreateSyncTables(con);
             MigrateReminderState(con);
             MigrateTimestamps(con);
-            MigrateReference(con);
+            MigrateIndexColumns(con);
             MigrateSearchIndex(con);
             MigrateRelations(con);
             if (prevVersion < 5) MigrateMeetingPlain(con);
@@ -74,12 +74,12 @@ public static class Db
     }
 
     /// <summary>
-    /// 参考资料第一阶段（幂等）：
+    /// 内容类型与索引状态（幂等）：
     /// - 新增 content_type / source_type / index_status 等列；
     /// - 复合索引服务按 user_id 的只读检索。
     /// 注意：这一步只建结构并做无损回填，绝不改写任何已有数据。
     /// </summary>
-    private static void MigrateReference(SqliteConnection con)
+    private static void MigrateIndexColumns(SqliteConnection con)
     {
         TryAddColumn(con, "content_type", "ALTER TABLE items ADD COLUMN content_type TEXT");
         TryAddColumn(con, "source_type", "ALTER TABLE items ADD COLUMN source_type TEXT");
@@ -117,7 +117,7 @@ public static class Db
     }
 
     /// <summary>
-    /// 参考资料第二阶段：FTS5 全文检索（使用 trigram 分词，中文 3 字符以上可索引）。
+    /// FTS5 全文检索（使用 trigram 分词，中文 3 字符以上可索引）。
     /// 设计：
     /// - 外部内容表 items_fts 由触发器在 items 的增删改时自动维护，业务层不用操心；
     /// - 首次建表后立刻 rebuild 把历史数据灌进去；
@@ -205,7 +205,7 @@ public static class Db
     }
 
     /// <summary>
-    /// 第三阶段：记录关系表（record_relations）。
+    /// 记录关系表（record_relations）。
     /// 把"项目/日程/会议/地点"这些跨记录关系从 items.content 自由文本里抽出来变成一等公民：
     /// - from_record_id / to_record_id 指向 items.id（ON DELETE CASCADE，删一边关系自动清掉）；
     /// - relation_type 表示关系类型；
@@ -237,7 +237,7 @@ public static class Db
             CREATE INDEX IF NOT EXISTS idx_rel_event     ON record_relations(user_id, event_id);
             """;
         cmd.ExecuteNonQuery();
-        // v2 字段：升级已有库安全补 updated_at / deleted_at，然后
+        // 升级已有库安全补 updated_at / deleted_at，然后
         // 把历史行（created_at）回填成 updated_at，避免 WHERE updated_at > ? 把老关系全过滤掉
         TryAddRelationColumn(con, "updated_at", "ALTER TABLE record_relations ADD COLUMN updated_at TEXT");
         TryAddRelationColumn(con, "deleted_at", "ALTER TABLE record_relations ADD COLUMN deleted_at TEXT");

@@ -103,8 +103,8 @@ public static class ImageService
         using var probe = new Bitmap(probeMs);
         _ = probe.Width;
 
-        using var bmpMs2 = new MemoryStream(raw);
-        using var src = System.Drawing.Image.FromStream(bmpMs2);
+        using var imageMs = new MemoryStream(raw);
+        using var src = System.Drawing.Image.FromStream(imageMs);
 
         // 读 EXIF Orientation (0x0112)，按其把图转正
         int orient = GetExifOrientation(src);

@@ -24,7 +24,7 @@ public class MemoryService
 
     /// <summary>条目整理（AI 解析 + 向量化）完成后触发，参数是条目 id；
     /// 看板的整理指示灯靠它从「整理中」翻成「已整理」。</summary>
-    public event System.Action<string>? ItemProcessed;
+    public event Action<string>? ItemProcessed;
 
     public MemoryService(string dataDir, AppConfig config)
     {
@@ -408,7 +408,7 @@ public class MemoryService
                 int deadlineMs = hasImage ? ImageExtractDeadlineMs : FastExtractDeadlineMs;
                 using var aiCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 aiCts.CancelAfter(deadlineMs);
-                var swAi = System.Diagnostics.Stopwatch.StartNew();
+                var swAi = Stopwatch.StartNew();
                 try
                 {
                     metadata = await AiExtractAsync(item, aiCts.Token);
@@ -564,7 +564,7 @@ public class MemoryService
             "people(人物数组), event_date(yyyy-MM-dd 或空字符串), todo(待办或空字符串，没有就留空), extracted_text(图片可读文字)。不要编造没有的信息。不要输出 JSON 以外的任何文字。tags 里不要出现上面列表以外的词。\n" +
             "event_date 必须按今天换算：『明天』就是今天+1 天，『下周三』按今天推算，拿不准就留空。**只要这件事有具体时间要做（明天下午三点开会、周五前交材料、晚上八点取快递），就必须填 todo**，哪怕原话里没有「待办」两个字——todo 就是这件事本身，只写要做的那件事（动词加对象），不要重复时间地点，不要带「帮我记着」这类客套话。todo 和 event_date 都为空时，说明这只是一条信息，不是要做的事。\n" +
             "【工具要说明白】如果这条内容是在分享/介绍一个软件、App、网站、AI 工具或插件，title 里要带产品名（例如「试用 Cursor」），summary 里要写明『这是一个……工具，用来……』——这样用户以后问「我分享过什么小工具」时才找得到。";
-        var textSnippet = item.Content.Length > 4000 ? item.Content[..4000] + "\n…（内容较长，已截断）" : item.Content;
+        var textSnippet = item.Content.Length > MaxExtractChars ? item.Content[..MaxExtractChars] + "\n…（内容较长，已截断）" : item.Content;
         var content = new List<object> { new { type = "text", text = userText + "\n\n用户内容：" + (textSnippet.Length > 0 ? textSnippet : "（仅图片）") } };
         if (filePath != null && File.Exists(filePath))
         {
@@ -938,7 +938,7 @@ public class MemoryService
     private void AddTombstones(IEnumerable<string> ids)
     {
         var owner = Repo.ScopeUserId;
-        if (string.IsNullOrEmpty(owner) || owner == "local") return;
+        if (string.IsNullOrEmpty(owner) || owner == Services.MultiUser.AuthService.LocalUserId) return;
         Sync.ScopeUserId = owner;
         var deletedAt = Torveto.Data.Db.UtcNowFloored();
         foreach (var id in ids)

@@ -19,11 +19,11 @@ namespace Torveto.Services.Meeting;
 /// 协议流程：连接 → run-task 指令 → 等待 task-started → 发送音频二进制帧 →
 /// 并行接收 result-generated → 发送 finish-task 指令 → 等待 task-finished。
 /// </summary>
-public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IAsyncDisposable
+public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText
 {
     private readonly AppConfig _config;
     private readonly string _model;
-    private readonly Channel<byte[]> _queue = System.Threading.Channels.Channel.CreateUnbounded<byte[]>(
+    private readonly Channel<byte[]> _queue = Channel.CreateUnbounded<byte[]>(
         new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
 
     private ClientWebSocket? _ws;
@@ -40,17 +40,17 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
     private volatile bool _started;
 
     /// <summary>中间结果（尚未定稿的句子），用于打字机预览。</summary>
-    public event System.Action<string>? PartialText;
+    public event Action<string>? PartialText;
 
     /// <summary>已定稿的句子（服务器断句后产出）。</summary>
-    public event System.Action<TranscriptSegment>? SentenceFinalized;
+    public event Action<TranscriptSegment>? SentenceFinalized;
 
-    public event System.Action<System.Exception>? Error;
+    public event Action<Exception>? Error;
 
     public ApiStreamingSpeechToText(AppConfig config, string model = "")
     {
         _config = config;
-        _model = string.IsNullOrWhiteSpace(model) ? "qwen-audio-3.1-asr-flash-message" : model;
+        _model = string.IsNullOrWhiteSpace(model) ? BuildDefaults.SttModel : model;
     }
 
     /// <summary>建连并发送 run-task 等待服务端就绪。任一步骤失败抛异常。</summary>
@@ -211,7 +211,7 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
             {
                 // 上层主动取消，不阻塞
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 App.LogInfo("流式 ASR 收尾失败: " + ex.Message);
             }
@@ -279,7 +279,7 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
         catch (OperationCanceledException)
         {
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             RaiseError(ex);
         }
@@ -315,7 +315,7 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
         catch (OperationCanceledException)
         {
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             RaiseError(ex);
         }
@@ -365,8 +365,8 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
         {
             var segment = new TranscriptSegment
             {
-                SegmentIndex = System.Threading.Interlocked.Increment(ref _sentenceIndex) - 1,
-                StartTime = System.DateTimeOffset.Now,
+                SegmentIndex = Interlocked.Increment(ref _sentenceIndex) - 1,
+                StartTime = DateTimeOffset.Now,
                 DurationSeconds = 0,
                 Text = text,
                 TranscriptionLatencyMs = 0
@@ -375,7 +375,7 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
             {
                 SentenceFinalized?.Invoke(segment);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 App.LogInfo("流式定稿回调失败: " + ex.Message);
             }
@@ -385,13 +385,13 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
         {
             PartialText?.Invoke(preview);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             App.LogInfo("流式中间结果回调失败: " + ex.Message);
         }
     }
 
-    private void RaiseError(System.Exception ex)
+    private void RaiseError(Exception ex)
     {
         App.LogInfo("流式 ASR 错误: " + ex.Message);
         try
@@ -405,7 +405,7 @@ public sealed class ApiStreamingSpeechToText : IStreamingSpeechToText, System.IA
 
     private static async Task SendJsonAsync(ClientWebSocket ws, object payload, CancellationToken ct)
     {
-        var bytes = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(payload);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(payload);
         await ws.SendAsync(bytes.AsMemory(), WebSocketMessageType.Text, true, ct);
     }
 

@@ -16,7 +16,7 @@ public sealed class MeetingSettings
             MicrophoneDeviceNumber = config.MicrophoneDeviceNumber,
             Language = string.IsNullOrWhiteSpace(config.MeetingLanguage) ? "zh" : config.MeetingLanguage,
             SttModel = string.IsNullOrWhiteSpace(config.MeetingSttModel)
-                ? "qwen-audio-3.1-asr-flash-message"
+                ? BuildDefaults.SttModel
                 : config.MeetingSttModel
         };
     }
@@ -37,5 +37,5 @@ public sealed class MeetingSettings
     public string Language { get; init; } = "zh";
 
     /// <summary>ASR 模型名。</summary>
-    public string SttModel { get; init; } = "qwen-audio-3.1-asr-flash-message";
+    public string SttModel { get; init; } = BuildDefaults.SttModel;
 }

@@ -13,5 +13,5 @@ public sealed class User
     public DateTime CreatedAt { get; set; }
 
     /// <summary>Id 为 "local" 的本机虚拟用户。</summary>
-    public bool IsLocal => Id == "local";
+    public bool IsLocal => Id == AuthService.LocalUserId;
 }

@@ -579,7 +579,7 @@ public sealed class LocalApi
 
     // -------- 周报 --------
 
-    internal static string Fortify(IEnumerable<string> values)
+    internal static string JoinOrNone(IEnumerable<string> values)
         => values.Any() ? string.Join("；", values) : "（没有）";
 
     object Digest()
@@ -783,8 +783,8 @@ public sealed class LocalApi
     {
         var facts =
             $"本周新增记忆 {data.Count} 条，约 {data.Chars} 字。\n" +
-            $"已完成：{Fortify(data.Done.Select(d => d.Text))}\n" +
-            $"未完成：{Fortify(data.Open.Select(o => o.Todo ?? o.Title))}\n" +
+            $"已完成：{JoinOrNone(data.Done.Select(d => d.Text))}\n" +
+            $"未完成：{JoinOrNone(data.Open.Select(o => o.Todo ?? o.Title))}\n" +
             $"心情判定：{data.MoodLabel}（{data.MoodNote}）";
 
         if (_memory.Ai.Enabled)
@@ -808,8 +808,8 @@ public sealed class LocalApi
         }
 
         return $"这一周记下 {data.Count} 条内容，大约 {data.Chars} 字。\n\n" +
-               $"做成的：{Fortify(data.Done.Select(d => d.Text))}。\n" +
-               $"还挂着的：{Fortify(data.Open.Select(o => o.Todo ?? o.Title))}。\n\n" +
+               $"做成的：{JoinOrNone(data.Done.Select(d => d.Text))}。\n" +
+               $"还挂着的：{JoinOrNone(data.Open.Select(o => o.Todo ?? o.Title))}。\n\n" +
                $"心情上，{data.MoodLabel}——{data.MoodNote}";
     }
 
@@ -851,7 +851,7 @@ public sealed class LocalApi
                 "要求：最多两句；口语、自然；不要提「记忆」「记录」「根据」这些词；不要列清单；\n" +
                 "**不要编造这条记忆里没有的细节**（人名、地点、过往经历都不能瞎补）；\n" +
                 "结尾可以带一个问题，但别像审问。只输出这句话本身。\n\n" +
-                "这件事：" + pick.Title + "：" + Trim0(pick.Content, 200);
+                "这件事：" + pick.Title + "：" + Shorten(pick.Content, 200);
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             var text = (await _memory.Ai.ChatAsync(new[] { new ChatMessage("system", prompt) }, cancellationToken: cts.Token).ConfigureAwait(false) ?? "").Trim();
@@ -859,7 +859,7 @@ public sealed class LocalApi
 
             _lastProactiveUtc = DateTime.UtcNow;
             _lastProactiveItemId = pick.Id;
-            App.LogInfo("AI 主动开口：" + Trim0(text, 40));
+            App.LogInfo("AI 主动开口：" + Shorten(text, 40));
             return HttpResponse.Json(new { messages = new[] { text } });
         }
         catch (Exception ex)
@@ -921,7 +921,7 @@ public sealed class LocalApi
         if (!_memory.Ai.Enabled)
             return HttpResponse.Json(new { ran = false, reason = "no-ai" });
 
-        var lines = candidates.Select(x => $"- id={x.Id} | {Trim0(x.Title, 30)} | 记于 {x.CreatedAt.ToLocalTime():yyyy-MM-dd} | {Trim0(x.Summary ?? x.Content, 60)}").ToList();
+        var lines = candidates.Select(x => $"- id={x.Id} | {Shorten(x.Title, 30)} | 记于 {x.CreatedAt.ToLocalTime():yyyy-MM-dd} | {Shorten(x.Summary ?? x.Content, 60)}").ToList();
 
         var prompt =
             "你是「拾遗」的记忆管家。下面是很久以前（30 天以上）记下的内容，请判断两件事：\n" +
@@ -991,7 +991,7 @@ public sealed class LocalApi
         }
     }
 
-    private static string Trim0(string text, int max)
+    private static string Shorten(string text, int max)
     {
         var t = (text ?? "").Replace("\n", " ").Trim();
         return t.Length <= max ? t : t[..max] + "…";
@@ -1975,8 +1975,7 @@ public sealed class LocalApi
         }
         catch (JsonException)
         {
-            var ignored = default(JsonElement?);
-            return ignored;
+            return null;
         }
     }
 
